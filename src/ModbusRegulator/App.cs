@@ -1,0 +1,9 @@
+namespace ModbusRegulatore
+{
+    /// <summary>
+    /// App
+    /// </summary>
+    public class App : System.Windows.Application
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace deserializace
+{
+    /// <summary>
+    /// Application entry.
+    /// </summary>
+    public partial class App : System.Windows.Application
+    {
+    }
+}
