@@ -273,12 +273,12 @@ namespace ModbusRegulator
             if (setPoint) r.RValue = r.SetPointRValue;
             if (r.FixedDecimalPoint)
             {
-                return (int)(r.RValue * (Math.Pow(10, r.DecimalPoint)));
+                return (int)Math.Round(r.RValue * (Math.Pow(10, r.DecimalPoint)));
             }
             else if (GlobalDecimalPoint <= r.DecimalPoint)
             {
 
-                return (int)(r.RValue * (Math.Pow(10, GlobalDecimalPoint)));
+                return (int)Math.Round(r.RValue * (Math.Pow(10, GlobalDecimalPoint)));
 
             }
             else
