@@ -121,7 +121,7 @@ namespace Regulator
         /// </summary>
         private void Answer(byte[] request)
         {
-            int length = request[1] == 3 ? 6 : request.Length - 2;
+            int length = request.Length - 2;
             if (request[0] != this.UnitIdentifier || ModbusClient.Crc(request, length) != (request[length] | request[length + 1] << 8))
             {
                 return;
