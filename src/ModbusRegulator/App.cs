@@ -1,4 +1,4 @@
-namespace ModbusRegulatore
+namespace ModbusRegulator
 {
     /// <summary>
     /// App
