@@ -16,8 +16,8 @@ namespace ModbusRegulator
         private Communication com { get; set; }
         private Device regulator { get; set; }
         private WorkWithFiles wwf { get; set; }
-        CancellationTokenSource Cancelts;
-        CancellationToken Cancelt;
+        CancellationTokenSource cancellationTokenSource;
+        CancellationToken cancellationToken;
         #endregion
 
         /// <summary>
@@ -29,8 +29,8 @@ namespace ModbusRegulator
         public VisualizationWindow(Communication com, WorkWithFiles wwf, Device regulator)
         {
             measurement = new Measurement();
-            Cancelts = new CancellationTokenSource();
-            Cancelt = new CancellationToken();
+            cancellationTokenSource = new CancellationTokenSource();
+            cancellationToken = new CancellationToken();
 
             DataContext = measurement;
             InitializeComponent();
@@ -70,13 +70,13 @@ namespace ModbusRegulator
         /// </summary>
         private void InitializePeriodicMeasurement()
         {
-            Cancelts = new CancellationTokenSource();
-            Cancelt = Cancelts.Token;
+            cancellationTokenSource = new CancellationTokenSource();
+            cancellationToken = cancellationTokenSource.Token;
             TimeSpan dueTime = TimeSpan.FromSeconds(0);
             TimeSpan interval = TimeSpan.FromMilliseconds(41);
             this.measurement.MeasurementValues.Clear();
             this.measurement.StartTime = DateTime.Now;
-            RunPeriodicAsync(OnTick, dueTime, interval, Cancelt);
+            RunPeriodicAsync(OnTick, dueTime, interval, cancellationToken);
         }
         /// <summary>
         /// Method, which is proceed every tick in traver.
@@ -98,7 +98,7 @@ namespace ModbusRegulator
                 }
                 catch (Exception ez)
                 {
-                    Cancelts.Cancel(false);
+                    cancellationTokenSource.Cancel(false);
                     MessageBox.Show(ez.Message);
                     measurement.Measured = false;
                     measurementDown(measurement.Measured);
@@ -119,7 +119,7 @@ namespace ModbusRegulator
         /// </summary>
         private void StopMeasurementButton_Click(object sender, RoutedEventArgs e)
         {
-            Cancelts.Cancel(false);
+            cancellationTokenSource.Cancel(false);
             this.measurement.Measured = false;
 
             this.measurementDown(this.measurement.Measured);
@@ -145,15 +145,15 @@ namespace ModbusRegulator
         /// </summary>
         private void Window_Closed(object sender, EventArgs e)
         {
-            Cancelts.Cancel(false);
+            cancellationTokenSource.Cancel(false);
         }
         /// <summary>
         /// Setting up button status when is window low or up.
         /// </summary>
-        /// <param name="connected">True, when processing maeasurement</param>
-        private void measurementDown(bool connected)
+        /// <param name="measured">True, when processing maeasurement</param>
+        private void measurementDown(bool measured)
         {
-            if (connected)
+            if (measured)
             {
                 this.StopMeasurementButton.IsEnabled = true;
                 this.RunMeasurementButton.IsEnabled = false;
