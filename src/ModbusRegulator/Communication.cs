@@ -71,7 +71,7 @@ namespace ModbusRegulator
                 int[] readBuffer = new int[MaxRead];
                 int[] allRegisters = new int[quantityOfReadRegisters];
 
-                for (int i = 0; i < Math.Ceiling((float)quantityOfReadRegisters / (float)MaxRead) - 1; i++)
+                for (int i = 0; i < Math.Ceiling((float)quantityOfReadRegisters / MaxRead) - 1; i++)
                 {
                     readBuffer = modbusClient.ReadHoldingRegisters(idx, readBuffer.Length);
                     for (int j = 0; j < readBuffer.Length; j++)
@@ -112,12 +112,11 @@ namespace ModbusRegulator
         {
             lock (MainWindow.locker)
             {
-                int writeBufferSize = MaxWrite;
-                int[] writeBuffer = new int[writeBufferSize];
+                int[] writeBuffer = new int[MaxWrite];
                 int idx = startingAdress;
                 int quantityNotWrittenReg = AllRegValues.Length;
 
-                for (int i = 0; i < Math.Ceiling((float)AllRegValues.Length / (float)MaxWrite) - 1; i++)
+                for (int i = 0; i < Math.Ceiling((float)AllRegValues.Length / MaxWrite) - 1; i++)
                 {
                     for (int j = 0; j < writeBuffer.Length; j++)
                     {
