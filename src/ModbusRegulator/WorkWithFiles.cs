@@ -23,11 +23,11 @@ namespace ModbusRegulator
         {
             if (File.Exists(XmlFilename))
             {
-                XmlSerializer reader = new XmlSerializer(regulator.GetType());
+                XmlSerializer serializer = new XmlSerializer(regulator.GetType());
                 using (StreamReader file = new StreamReader(XmlFilename))
                 using (XmlReader xmlReader = XmlReader.Create(file, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
                 {
-                    regulator = (Device)reader.Deserialize(xmlReader);
+                    regulator = (Device)serializer.Deserialize(xmlReader);
                 }
             }
         }
@@ -40,10 +40,10 @@ namespace ModbusRegulator
         {
             try
             {
-                XmlSerializer reader = new XmlSerializer(model.GetType());
+                XmlSerializer serializer = new XmlSerializer(model.GetType());
                 using (StreamWriter file = new StreamWriter(XmlFilename))
                 {
-                    reader.Serialize(file, model);
+                    serializer.Serialize(file, model);
                 }
             }
             catch (Exception ez)
